@@ -19,6 +19,10 @@ namespace QuickLink.Updater
         static string zipPath = Path.Combine(updateDir, "update.zip");
         static string mainExe = "QuickLink.exe";
 
+        // How far DoWork got, which tells RollBack what it may undo.
+        static bool backedUp;
+        static bool updated;
+
         static void Main(string[] args)
         {
             // Any Chinese UI culture is mapped to zh-CN so that the zh-CN resource strings are
@@ -55,7 +59,9 @@ namespace QuickLink.Updater
 
         static bool PathContains(string source, string target)
         {
-            return source.ToLower().StartsWith(target.ToLower());
+            // The trailing separators stop a sibling such as "UpdaterOld" from passing as inside
+            // "Updater".
+            return (source + Path.DirectorySeparatorChar).ToLower().StartsWith((target + Path.DirectorySeparatorChar).ToLower());
         }
 
         static bool IsUnderBaseDir(string fullPath)
@@ -93,6 +99,8 @@ namespace QuickLink.Updater
                     File.Move(path, dest);
             }
 
+            // Every original is in backupDir now, so what baseDir gains from here is the package's.
+            backedUp = true;
             Console.WriteLine(Strings.unzip_update_file);
 
             using (var zip = ZipFile.OpenRead(zipPath))
@@ -125,9 +133,10 @@ namespace QuickLink.Updater
             }
 
             Console.WriteLine(Strings.update_success);
+            updated = true;
 
             // The backup is removed only after every entry has been extracted. An earlier failure
-            // leaves it in place for RollBack.
+            // leaves it in place for RollBack; a later one finds nothing to restore from.
             Directory.Delete(backupDir, true);
             File.Delete(zipPath);
             
@@ -139,9 +148,14 @@ namespace QuickLink.Updater
         {
             Console.WriteLine(Strings.updat_failure + message);
 
+            // The package is in place and the backup is being deleted, so the install stays as it is.
+            if (updated)
+                return;
+
             foreach (var path in Directory.GetFileSystemEntries(baseDir))
             {
-                if (PathContains(path, updateDir) || PathContains(path, backupDir))
+                // Until the backup is complete, what is left in baseDir is original and stays.
+                if (!backedUp || PathContains(path, updateDir) || PathContains(path, backupDir))
                     continue;
 
                 // Errors are ignored so that one locked file does not stop the restore from
@@ -162,13 +176,21 @@ namespace QuickLink.Updater
                 var name = Path.GetFileName(path);
                 var dest = Path.Combine(baseDir, name);
 
-                if (Directory.Exists(path))
-                    Directory.Move(path, dest);
-                else if (File.Exists(path))
-                    File.Move(path, dest);
+                // As above, an item that can't move back, as its new copy could not be deleted,
+                // stays in backupDir and doesn't stop the rest.
+                try
+                {
+                    if (Directory.Exists(path))
+                        Directory.Move(path, dest);
+                    else if (File.Exists(path))
+                        File.Move(path, dest);
+                }
+                catch { }
             }
 
-            Console.WriteLine(Strings.rollback_success);
+            // Anything left in backupDir was not restored.
+            if (Directory.GetFileSystemEntries(backupDir).Length == 0)
+                Console.WriteLine(Strings.rollback_success);
         }
     }
 }

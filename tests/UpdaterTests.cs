@@ -83,6 +83,20 @@ namespace QuickLink.Updater.Tests
             Assert.True(File.Exists(marker));
         }
 
+        [Fact]
+        public void FailureAfterUpdateKeepsPackage()
+        {
+            var install = NewInstall();
+            // No main program in the package, so starting it fails once the backup is gone.
+            WritePackage(install, ("new.txt", "new"));
+
+            var output = Run(install);
+
+            Assert.Equal("new", File.ReadAllText(Path.Combine(install, "new.txt")));
+            Assert.Contains("The update failed: ", output);
+            Assert.EndsWith("Press any key to quit.\n", output);
+        }
+
         [Theory]
         [InlineData("en_US.UTF-8", "No update package was found.\nPress any key to quit.\n")]
         // zh_TW rather than zh_CN, so that Main's mapping of any Chinese culture is what runs.
@@ -110,6 +124,27 @@ namespace QuickLink.Updater.Tests
             Assert.False(File.Exists(Path.Combine(install, "..", "outside.txt")));
             Assert.Contains("The update failed: ../outside.txt\n", output);
             Assert.Contains("The installed files were restored.", output);
+        }
+
+        [Fact]
+        public void LockedFileStopsBackupAndKeepsOriginals()
+        {
+            var install = NewInstall();
+            WritePackage(install, ("new.txt", "new"));
+            // An immutable file stands in for one that the main program still holds: it can't be
+            // moved, and a copy of it is left in Backup.
+            var locked = Path.Combine(install, "locked.txt");
+            File.WriteAllText(locked, "locked");
+            Process.Start("chattr", new[] { "+i", locked }).WaitForExit();
+
+            var output = Run(install);
+            Process.Start("chattr", new[] { "-i", locked }).WaitForExit();
+
+            Assert.Equal("old", File.ReadAllText(Path.Combine(install, "old.txt")));
+            Assert.True(Directory.Exists(Path.Combine(install, "OldFolder")));
+            Assert.Equal("locked", File.ReadAllText(locked));
+            Assert.Contains("The update failed: ", output);
+            Assert.EndsWith("Press any key to quit.\n", output);
         }
     }
 }
